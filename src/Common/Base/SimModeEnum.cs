@@ -1,0 +1,8 @@
+namespace RENVADOR.Common.Base
+{
+    public enum SimModeEnum
+    {
+        Disable = 0,
+        Enable = 1,
+    }
+}
