@@ -1,6 +1,7 @@
 // Stand-in for the knob box, a device: serves two knob angles on a loopback port.
 // A client sends the line "ANGLE"; the answer is "<left> <right>", degrees turned since the server started.
 using System;
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,7 @@ namespace RENVADOR.Stubs.KnobServer
     public class KnobServer : IDisposable
     {
         private readonly TcpListener _listener;
+        private readonly ConcurrentBag<TcpClient> _clients = new ConcurrentBag<TcpClient>();
 
         public KnobServer(int port)
         {
@@ -47,6 +49,10 @@ namespace RENVADOR.Stubs.KnobServer
         public void Dispose()
         {
             _listener.Stop();
+            foreach (TcpClient client in _clients)
+            {
+                client.Dispose();
+            }
         }
 
         private async Task AcceptLoop()
@@ -54,6 +60,7 @@ namespace RENVADOR.Stubs.KnobServer
             while (true)
             {
                 TcpClient client = await _listener.AcceptTcpClientAsync();
+                _clients.Add(client);
                 _ = Task.Run(() => Serve(client));
             }
         }

@@ -90,6 +90,17 @@ namespace RENVADOR.Tests.Knob
         }
 
         [Fact]
+        public void ServerClosing_EndsTheReading_AndAModeStillStarts()
+        {
+            Post("Initialize");
+            Post("StartFineFocus");
+            _server.Dispose();
+            Thread.Sleep(300);
+            Post("StopRead");
+            Assert.Equal(ResponseCode.Success, Post("StartFineFocus").Code);
+        }
+
+        [Fact]
         public void StartFineFocus_MovesTheFocusOfTheDetectorAndLensInUse()
         {
             _sem.SedHrFineFocusCurrent = 2;

@@ -73,6 +73,10 @@ namespace RENVADOR.DeviceMangger.Knob
                 }
                 _reading?.Cancel();
                 _origin = ReadAngles();
+                if (_origin == null)
+                {
+                    return;
+                }
                 _last = (double[])_origin.Clone();
                 _reading = new CancellationTokenSource();
                 CancellationToken token = _reading.Token;
@@ -100,6 +104,10 @@ namespace RENVADOR.DeviceMangger.Knob
                         return;
                     }
                     double[] angles = ReadAngles();
+                    if (angles == null)
+                    {
+                        return;
+                    }
                     for (int i = 0; i < angles.Length; i++)
                     {
                         if (angles[i] != _last[i])
@@ -115,7 +123,14 @@ namespace RENVADOR.DeviceMangger.Knob
         private double[] ReadAngles()
         {
             _writer.WriteLine("ANGLE");
-            return _reader.ReadLine().Split(' ').Select(a => Double.Parse(a, CultureInfo.InvariantCulture)).ToArray();
+            string line = _reader.ReadLine();
+            if (line == null)
+            {
+                _logger.Error("ReadAngle Failed:the knob server closed the connection ---<<<");
+                DisconnectServer();
+                return null;
+            }
+            return line.Split(' ').Select(a => Double.Parse(a, CultureInfo.InvariantCulture)).ToArray();
         }
     }
 }
