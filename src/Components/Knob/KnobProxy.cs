@@ -297,8 +297,7 @@ namespace RENVADOR.Components.Knob
             currentMode = KnobMode.NONE;
             Driver.StopReadAngle();
             left = right = 0;
-            Response rsp = null;
-            rsp = new Response(e.Request, ResponseCode.Success, string.Empty);
+            Response rsp = new Response(e.Request, ResponseCode.Success, string.Empty);
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(rsp);
             _logger.Info("StopRead ---<<< ");
         }
